@@ -62,9 +62,9 @@ namespace TheSessionFullCG
             // The hash list must pin the target to the original script, and all three embedded
             // scripts must match their fixed hashes, or the tool refuses to start.
             if (!hashes.ContainsKey(TargetRelative) || hashes[TargetRelative] != originalHash ||
-                originalHash != "3e61b026759583bbc81de5480762fa5594fb9c96bfdacabf93e66e291539ac3d" ||
-                legacyHash != "4e3596b55ca1eb307faf8d78deef75e09fd132826d7f3ef602d51d97eab4d66f" ||
-                patchedHash != "ea7b7da5b25320f237165fefe27451d1c03a1ee24b15957d8a6b88db6fb8182a") throw new InvalidDataException("patch resource");
+                originalHash != "4f7363e0e6dab2caa395a5fa93a01447d8edaf2fa1eef4538b2ea1881053dc09" ||
+                legacyHash != "323be560e84172372aa50fe6047b0b30cb55720208a33cb9d80a913184552e17" ||
+                patchedHash != "7c7fb23d5ebd353f403ce81b09a81f1294daad8d06c1bbbe3da7c3033552527b") throw new InvalidDataException("patch resource");
             if (patched.Length == original.Length) throw new InvalidDataException("patch size");
         }
         private static byte[] Resource(string name)
