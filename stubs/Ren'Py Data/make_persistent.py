@@ -80,7 +80,8 @@ def write(path, data):
 signing, verifying, stranger = (ec.generate_private_key(ec.SECP256R1()) for _ in range(3))
 private = b64(signing.private_bytes(serialization.Encoding.DER, serialization.PrivateFormat.PKCS8, serialization.NoEncryption()))
 write(os.path.join(HERE, "tokens", "security_keys.txt"),
-      ("signing-key %s %s\nverifying-key %s\n" % (private, public(signing), public(verifying))).encode("utf-8"))
+      ("# Stand-in Ren'Py token keys, throwaway ones made by make_persistent.py.\n"
+       "signing-key %s %s\nverifying-key %s\n" % (private, public(signing), public(verifying))).encode("utf-8"))
 stub = persistent(5, 1700000000, 3, 1700000000.5)
 write(os.path.join(HERE, "TheSession", "persistent"), signed(stub, signing))
 # Newer for the CG, older for the scenes, and signed by the verifying key.
