@@ -141,7 +141,7 @@ namespace TheSessionFullCG
                         case (byte)'M': stack.Add((long)BitConverter.ToUInt16(Little(2), 0)); break;
                         case 0x8a: stack.Add(Long(Read(1)[0])); break;
                         case (byte)'G': stack.Add(BitConverter.ToDouble(Big(8), 0)); break;
-                        case (byte)'X': stack.Add(Encoding.UTF8.GetString(Read(Length(BitConverter.ToUInt32(Little(4), 0))))); break;
+                        case (byte)'X': stack.Add(Encoding.UTF8.GetString(Read(BitConverter.ToInt32(Little(4), 0)))); break;
                         case (byte)'}': stack.Add(new Dictionary<object,object>()); break;
                         case (byte)']': stack.Add(new List<object>()); break;
                         case (byte)')': stack.Add(new object[0]); break;
@@ -166,6 +166,9 @@ namespace TheSessionFullCG
                 }
             }
 
+            /// <summary>
+            /// A length that is negative, as a BINUNICODE length above 2 GiB reads, throws too.
+            /// </summary>
             private byte[] Read(int n)
             {
                 if (n < 0 || n > data.Length - at) throw new InvalidDataException("pickle truncated");
@@ -187,12 +190,6 @@ namespace TheSessionFullCG
                 byte[] b = Read(n);
                 if (BitConverter.IsLittleEndian) Array.Reverse(b);
                 return b;
-            }
-
-            private static int Length(uint n)
-            {
-                if (n > int.MaxValue) throw new InvalidDataException("pickle truncated");
-                return (int)n;
             }
 
             /// <summary>
