@@ -32,8 +32,8 @@ namespace TheSessionFullCG
             byte[] file = Core.ReadBounded(path, FileLimit);
             int used;
             byte[] data = Inflate(file, out used);
-            // The signature text follows the zlib stream, and the keys are read first, so a
-            // missing keys file fails the same way as an untrusted signature.
+            // The signature text follows the zlib stream. A missing keys file throws the same
+            // InvalidDataException as an untrusted signature.
             Verify(data, Encoding.UTF8.GetString(file, used, file.Length - used), TrustedKeys(tokens));
             Instance top = new Unpickler(data).Load() as Instance;
             if (top == null || top.Module != "renpy.persistent" || top.Name != "Persistent" || !(top.State is Dictionary<object,object>))
@@ -150,7 +150,7 @@ namespace TheSessionFullCG
                         case 0x86: stack.Add(Pop(2)); break;
                         case 0x87: stack.Add(Pop(3)); break;
                         case (byte)'s': { object value = Pop(), key = Pop(); SetItem(Top(), key, value); break; }
-                        case (byte)'u': { List<object> items = PopMark(); for (int i = 0; i + 1 < items.Count; i += 2) SetItem(Top(), items[i], items[i + 1]); break; }
+                        case (byte)'u': { List<object> items = PopMark(); if (items.Count % 2 != 0) throw new InvalidDataException("pickle setitems"); for (int i = 0; i + 1 < items.Count; i += 2) SetItem(Top(), items[i], items[i + 1]); break; }
                         case (byte)'a': { object item = Pop(); Append(Top(), item); break; }
                         case (byte)'e': { List<object> items = PopMark(); foreach (object item in items) Append(Top(), item); break; }
                         case (byte)'q': memo[Read(1)[0]] = Top(); break;
