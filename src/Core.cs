@@ -55,7 +55,7 @@ namespace TheSessionFullCG
             string text = Encoding.UTF8.GetString(Resource("Hashes"));
             foreach (string line in text.Split('\n')) {
                 string item = line.Trim(); if (item.Length == 0) continue;
-                string[] p = item.Split(new[] {'\t'});
+                string[] p = item.Split('\t');
                 if (p.Length != 2) throw new InvalidDataException("hash resource");
                 hashes.Add(p[0], p[1]);
             }
