@@ -118,11 +118,11 @@ namespace TheSessionFullCG
             }
             // The root is expected at steamapps\common\The Session, so two levels up is the folder
             // holding the Steam app manifest.
-            string acf = Path.GetFullPath(Path.Combine(root, "..\\..\\appmanifest_4133970.acf"));
+            string acf = Path.GetFullPath(Path.Combine(root, "..\\..\\appmanifest_" + AppId + ".acf"));
             PlainFile(acf);
             string m = Encoding.UTF8.GetString(ReadBounded(acf, 65536));
-            if (!Regex.IsMatch(m, "\"appid\"\\s+\"4133970\"") || !Regex.IsMatch(m, "\"buildid\"\\s+\"23911781\"") ||
-                !Regex.IsMatch(m, "\"TargetBuildID\"\\s+\"23911781\"") || !Regex.IsMatch(m, "\"installdir\"\\s+\"The Session\""))
+            if (!Regex.IsMatch(m, "\"appid\"\\s+\"" + AppId + "\"") || !Regex.IsMatch(m, "\"buildid\"\\s+\"" + BuildId + "\"") ||
+                !Regex.IsMatch(m, "\"TargetBuildID\"\\s+\"" + BuildId + "\"") || !Regex.IsMatch(m, "\"installdir\"\\s+\"The Session\""))
                 throw new InvalidDataException("Steam 版本不匹配");
             bool enabled = false;
             foreach (KeyValuePair<string,string> item in hashes) {

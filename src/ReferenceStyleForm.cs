@@ -111,7 +111,7 @@ namespace TheSessionFullCG
                 BorderStyle = BorderStyle.None,
                 BackColor = InputColor,
                 ForeColor = TextColor,
-                Text = @"D:\Steam\steamapps\common\The Session",
+                Text = Core.DefaultDirectory,
             };
             inputBorder.Controls.Add(PathBox);
             BrowseButton = Button("BrowseButton", "浏览目录", 599, 41, 89, 33, 9f);
